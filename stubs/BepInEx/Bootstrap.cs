@@ -29,9 +29,10 @@ public static class Chainloader
         {
             foreach (Type type in AssemblyLoadContext.Default.LoadFromAssemblyPath(file).GetTypes())
             {
-                BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
-                // A second plugin with a GUID already loaded is skipped.
-                if (metadata == null || !type.IsSubclassOf(typeof(BaseUnityPlugin)) || PluginInfos.ContainsKey(metadata.GUID))
+                // Only plugin classes have their attributes read, as other types' may need assemblies
+                // that are not there. A second plugin with a GUID already loaded is skipped.
+                BepInPlugin metadata = type.IsSubclassOf(typeof(BaseUnityPlugin)) ? type.GetCustomAttribute<BepInPlugin>() : null;
+                if (metadata == null || PluginInfos.ContainsKey(metadata.GUID))
                 {
                     continue;
                 }
