@@ -21,14 +21,15 @@ public class JobTests
     [Fact]
     public void LoaderWakesModGuardWithItsConfig()
     {
-        using var server = new GameProcess(false,
-            new[] { ("elralix.ModGuard.cfg", "[Server]\nBlockedAction = kick\nUnknownAction = Maybe\nReportCooldownSeconds = 0\n") },
-            "server", "0");
+        using var server = Server(("elralix.ModGuard.cfg",
+            "[Server]\nEnabled = false\nBlockedAction = kick\nUnknownAction = Maybe\nReportCooldownSeconds = 0\n"));
         server.WaitFor("[Info:ModGuard] Mod Guard 0.1.0 loaded");
-        server.WaitFor("server listening");
+        Connect(Port(server), "Bob", out _).Invoke(ReportRpc, Report());
+        Thread.Sleep(1000);
+        Assert.Equal(0, server.Count("report"));
 
         string cfg = File.ReadAllText(server.ConfigPath("elralix.ModGuard.cfg"));
-        Assert.Contains("## Check plugin reports from clients that have Mod Guard. Clients without it are never affected.\nEnabled = True\n", cfg);
+        Assert.Contains("## Check plugin reports from clients that have Mod Guard. Clients without it are never affected.\nEnabled = False\n", cfg);
         Assert.Contains("BlockedAction = Kick\n", cfg);
         Assert.Contains("UnknownAction = Log\n", cfg);
         Assert.Contains($"WarnMessage = {Header}\n", cfg);
@@ -40,7 +41,7 @@ public class JobTests
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        using var client = new GameProcess(true, new (string, string)[0], "client", $"localhost:{((IPEndPoint)listener.LocalEndpoint).Port}", "Alice");
+        using var client = Client(((IPEndPoint)listener.LocalEndpoint).Port, "Alice");
         Assert.True(SpinWait.SpinUntil(listener.Pending, 20000));
         var rpc = new ZRpc(new ZSocket(listener.AcceptTcpClient()));
         ZPackage report = null;
@@ -60,11 +61,9 @@ public class JobTests
     [Fact]
     public void ServerLogsEachReportWithinItsLimits()
     {
-        using var server = new GameProcess(false, new[]
-        {
+        using var server = Server(
             ("elralix.ModGuard.cfg", "[Server]\nReportCooldownSeconds = 0\n"),
-            ("elralix.ModGuard/allowed.txt", "# ours\nELRALIX.modguard # this plugin\n"),
-        }, "server", "0");
+            ("elralix.ModGuard/allowed.txt", "# ours\nELRALIX.modguard # this plugin\n"));
         int port = Port(server);
 
         ZRpc first = Connect(port, "Bob \"the\" Builder", out string firstId);
@@ -88,13 +87,11 @@ public class JobTests
     [Fact]
     public void WarnShowsTheNoticeOfTheWarnedCategoryOnly()
     {
-        using var server = new GameProcess(false, new[]
-        {
+        using var server = Server(
             ("elralix.ModGuard.cfg", "[Server]\nUnknownAction = Warn\n"),
             ("elralix.ModGuard/blocked.txt", "a.sample\n"),
-            ("elralix.ModGuard/allowed.txt", "z.sample\n"),
-        }, "server", "0");
-        using var client = new GameProcess(true, new (string, string)[0], "client", $"localhost:{Port(server)}", "Alice");
+            ("elralix.ModGuard/allowed.txt", "z.sample\n"));
+        using var client = Client(Port(server), "Alice");
 
         server.WaitFor("blocked=a.sample unknown=elralix.ModGuard action=Warn");
         client.WaitFor($"[HUD Center] {Header}");
@@ -106,15 +103,13 @@ public class JobTests
     [Fact]
     public void KickDropsThePlayerAfterTheDelayUnlessHeLeft()
     {
-        using var server = new GameProcess(false, new[]
-        {
+        using var server = Server(
             ("elralix.ModGuard.cfg", "[Server]\nBlockedAction = Kick\n"),
-            ("elralix.ModGuard/blocked.txt", "a.sample\n"),
-        }, "server", "0");
-        using var stays = new GameProcess(true, new (string, string)[0], "client", $"localhost:{Port(server)}", "Stays");
+            ("elralix.ModGuard/blocked.txt", "a.sample\n"));
+        using var stays = Client(Port(server), "Stays");
         string stayId = server.WaitFor("kick scheduled in 5s id=").Split("id=")[1];
         var clock = Stopwatch.StartNew();
-        var leaves = new GameProcess(true, new (string, string)[0], "client", $"localhost:{Port(server)}", "Leaves");
+        var leaves = Client(Port(server), "Leaves");
         string leftId = server.WaitFor("kick scheduled in 5s id=", 2).Split("id=")[1];
         leaves.Dispose();
 
@@ -126,6 +121,10 @@ public class JobTests
         Assert.Equal(1, stays.Count("connection closed"));
         Assert.Equal(0, server.Count("[Error:ModGuard]"));
     }
+
+    private static GameProcess Server(params (string, string)[] configFiles) => new(false, configFiles, "server", "0");
+
+    private static GameProcess Client(int port, string name) => new(true, new (string, string)[0], "client", $"localhost:{port}", name);
 
     private static int Port(GameProcess server) => int.Parse(server.WaitFor("server listening on port ").Split(' ').Last());
 
