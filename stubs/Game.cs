@@ -210,7 +210,7 @@ public class ZNet
 {
     public static ZNet instance;
 
-    private static readonly ManualLogSource Log = new("Game");
+    internal static readonly ManualLogSource Log = new("Game");
     private readonly TcpListener _listener;
     private readonly ConcurrentQueue<TcpClient> _accepted = new();
     private readonly List<ZNetPeer> _peers = new();
@@ -312,13 +312,11 @@ public class Player
 {
     public static Player m_localPlayer;
 
-    private static readonly ManualLogSource Log = new("Game");
-
     internal static void Spawn()
     {
         m_localPlayer = new Player();
         m_localPlayer.OnSpawned();
-        Log.LogInfo("player spawned");
+        ZNet.Log.LogInfo("player spawned");
     }
 
     // The hook that Mod Guard patches; the game's own work on spawning is not rebuilt.

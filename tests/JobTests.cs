@@ -15,7 +15,6 @@ namespace ModGuard.Tests;
 /// </summary>
 public class JobTests
 {
-    private const string ReportRpc = "ElralixModGuard_Report";
     private const string Header = "На сервере Elralix эти моды не разрешены, удалите их:";
 
     [Fact]
@@ -24,7 +23,7 @@ public class JobTests
         using var server = Server(("elralix.ModGuard.cfg",
             "[Server]\nEnabled = false\nBlockedAction = kick\nUnknownAction = Maybe\nReportCooldownSeconds = 0\n"));
         server.WaitFor("[Info:ModGuard] Mod Guard 0.1.0 loaded");
-        Connect(Port(server), "Bob", out _).Invoke(ReportRpc, Report());
+        Connect(Port(server), "Bob", out _).Invoke(ServerGuard.ReportRpc, Report());
         Thread.Sleep(1000);
         Assert.Equal(0, server.Count("report"));
 
@@ -45,7 +44,7 @@ public class JobTests
         Assert.True(SpinWait.SpinUntil(listener.Pending, 20000));
         var rpc = new ZRpc(new ZSocket(listener.AcceptTcpClient()));
         ZPackage report = null;
-        rpc.Register<ZPackage>(ReportRpc, (_, package) => report = package);
+        rpc.Register<ZPackage>(ServerGuard.ReportRpc, (_, package) => report = package);
 
         client.WaitFor("[Info:ModGuard] reported 3 plugins to the server");
         client.Send("respawn");
@@ -67,16 +66,16 @@ public class JobTests
         int port = Port(server);
 
         ZRpc first = Connect(port, "Bob \"the\" Builder", out string firstId);
-        first.Invoke(ReportRpc, Report("elralix.ModGuard", "x.extra", "Elralix.ModGuard"));
+        first.Invoke(ServerGuard.ReportRpc, Report("elralix.ModGuard", "x.extra", "Elralix.ModGuard"));
         // Within the cooldown, which the range lifts from 0 to 1 s.
-        first.Invoke(ReportRpc, Report("x.extra"));
+        first.Invoke(ServerGuard.ReportRpc, Report("x.extra"));
         Assert.Equal($"[Info:ModGuard] report player=\"Bob 'the' Builder\" id={firstId} plugins=2 blocked=- unknown=x.extra action=Log",
             server.WaitFor(firstId));
 
-        Connect(port, "Eve", out string secondId).Invoke(ReportRpc, Report());
+        Connect(port, "Eve", out string secondId).Invoke(ServerGuard.ReportRpc, Report());
         var tooMany = new ZPackage();
         tooMany.Write(ReportLimits.MaxPlugins + 1);
-        Connect(port, "Mallory", out string thirdId).Invoke(ReportRpc, tooMany);
+        Connect(port, "Mallory", out string thirdId).Invoke(ServerGuard.ReportRpc, tooMany);
 
         server.WaitFor($"id={secondId} plugins=0 blocked=- unknown=- action=Log");
         server.WaitFor($"[Warning:ModGuard] invalid report player=\"Mallory\" id={thirdId}");
@@ -144,14 +143,6 @@ public class JobTests
 
     private static ZPackage Report(params string[] guids)
     {
-        var report = new ZPackage();
-        report.Write(guids.Length);
-        foreach (string guid in guids)
-        {
-            report.Write(guid);
-            report.Write(guid + " name");
-            report.Write("1.0");
-        }
-        return report;
+        return ReportPackage.Write(guids.Select(guid => new PluginEntry(guid, guid + " name", "1.0")).ToList());
     }
 }
