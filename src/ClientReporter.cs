@@ -1,6 +1,5 @@
 using System.Linq;
 using BepInEx.Bootstrap;
-using UnityEngine;
 
 namespace ModGuard;
 

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using ModGuard.Core;
 
 namespace ModGuard.Patches;
 
