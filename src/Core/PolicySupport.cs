@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 
 namespace ModGuard.Core;
@@ -305,7 +306,7 @@ public sealed class ReportThrottle<TKey>
     {
         // Keys are copied to a list first, because removing while enumerating the dictionary would
         // throw.
-        foreach (TKey key in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(_lastAccepted.Keys, k => !isAlive(k))))
+        foreach (TKey key in _lastAccepted.Keys.Where(k => !isAlive(k)).ToList())
         {
             _lastAccepted.Remove(key);
         }
