@@ -13,7 +13,7 @@ internal static class ListFiles
     /// </summary>
     private static readonly HashSet<string> MissingLogged = new();
 
-    internal static string Directory => Path.Combine(Paths.ConfigPath, "elralix.ModGuard");
+    internal static string Directory => Path.Combine(Paths.ConfigPath, Plugin.Guid);
 
     internal static HashSet<string> Load(string fileName)
     {

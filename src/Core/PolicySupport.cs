@@ -264,7 +264,7 @@ public static class ReportLimits
 
     public static bool IsValidCount(int count)
     {
-        // Rejects negative counts as well as those above 256, before any entry is read.
+        // Rejects negative counts as well as those above MaxPlugins, before any entry is read.
         return count >= 0 && count <= MaxPlugins;
     }
 
