@@ -6,11 +6,11 @@ using System.Text;
 
 namespace ModGuard.Core;
 
+/// <summary>
+/// Order matters: Resolve picks the highest value, so a new action must go in by severity.
+/// </summary>
 public enum GuardAction
 {
-    /// <summary>
-    /// Order matters: Resolve picks the highest value, so a new action must go in by severity.
-    /// </summary>
     Log,
     Warn,
     Kick,
